@@ -442,7 +442,7 @@ static class PortableUpdate {
   static bool UsableDestination(string path, string hash) {
     return (File.GetAttributes(path) & FileAttributes.ReparsePoint) == 0 && HashMatches(path, hash);
   }
-  static bool HashMatches(string path, string expected) {
+  internal static bool HashMatches(string path, string expected) {
     using(var stream = File.OpenRead(path)) using(var sha = System.Security.Cryptography.SHA256.Create()) return string.Equals(BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""), expected, StringComparison.OrdinalIgnoreCase);
   }
   internal static void Finish(string[] args) {
@@ -482,7 +482,7 @@ static class PortableUpdate {
   static string HelperPath(string directory, string id) {
     return Path.Combine(directory, ".buyanet-update-" + id + ".exe");
   }
-  static bool IsUpdateError(Exception ex) {
+  internal static bool IsUpdateError(Exception ex) {
     return ex is IOException || ex is InvalidDataException || ex is BadImageFormatException || ex is UnauthorizedAccessException
       || ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception || ex is System.Security.SecurityException;
   }
