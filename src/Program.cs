@@ -9,8 +9,9 @@ static class Program {
     Application.EnableVisualStyles();
     Application.SetCompatibleTextRenderingDefault(false);
     if(mode == PortableUpdate.ApplyMode) {PortableUpdate.Apply(args); return;}
-    // The relaunched release signals the helper, then goes on as the running program.
-    if(mode == PortableUpdate.FinishMode) PortableUpdate.Finish(args);
+    // The relaunched release signals the helper, then goes on as the running program. Refused
+    // arguments end it.
+    if(mode == PortableUpdate.FinishMode && !PortableUpdate.Finish(args)) return;
     SingleInstance instance = null;
     // Mono's WindowsIdentity has no user SID, so there the program starts without the guard.
     try {instance = new SingleInstance();} catch(NotImplementedException) {}

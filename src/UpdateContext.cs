@@ -445,17 +445,18 @@ static class PortableUpdate {
   internal static bool HashMatches(string path, string expected) {
     using(var stream = File.OpenRead(path)) using(var sha = System.Security.Cryptography.SHA256.Create()) return string.Equals(BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""), expected, StringComparison.OrdinalIgnoreCase);
   }
-  internal static void Finish(string[] args) {
+  internal static bool Finish(string[] args) {
     int parentId;
     Guid id;
-    if(args.Length != 3 || !int.TryParse(args[1], out parentId) || parentId <= 0 || !Guid.TryParseExact(args[2], "N", out id)) return;
+    if(args.Length != 3 || !int.TryParse(args[1], out parentId) || parentId <= 0 || !Guid.TryParseExact(args[2], "N", out id)) return false;
     System.Threading.EventWaitHandle ready;
     // No event means no updater is waiting on this id, so the helper is left alone.
-    if(!System.Threading.EventWaitHandle.TryOpenExisting(ReadyEventName(args[2]), out ready)) return;
+    if(!System.Threading.EventWaitHandle.TryOpenExisting(ReadyEventName(args[2]), out ready)) return true;
     using(ready) ready.Set();
     string helper = HelperPath(Path.GetDirectoryName(Application.ExecutablePath), args[2]);
     // Deletion is best-effort and must never keep the relaunched process alive.
     System.Threading.Tasks.Task.Run(()=>{ for(int i = 0; i < 10 && File.Exists(helper); i++) { if(!WaitForPreviousInstance(parentId, helper)) return; DeleteTemporary(helper); if(File.Exists(helper)) System.Threading.Thread.Sleep(150); } });
+    return true;
   }
   static bool WaitForPreviousInstance(int processId, string path) {
     System.Diagnostics.Process previous;

@@ -60,6 +60,12 @@ public class UpdateTests : IDisposable {
   }
 
   [Fact]
+  public void FinishRefusesOnlyMalformedArguments() {
+    Assert.False(PortableUpdate.Finish(new[]{PortableUpdate.FinishMode, "x"}));
+    Assert.True(PortableUpdate.Finish(new[]{PortableUpdate.FinishMode, "1", Guid.NewGuid().ToString("N")}));
+  }
+
+  [Fact]
   public void MarkInternetDownloadWritesZoneThree() {
     SupportForm.MarkInternetDownload(Write("BuyaNet.exe", "exe"));
     Assert.Contains("ZoneId=3", File.ReadAllText(Path.Combine(folder, "BuyaNet.exe:Zone.Identifier")));
