@@ -45,15 +45,17 @@ public class MainWindowTests : IDisposable {
     Find<FlowLayoutPanel>(dialog).Controls.Cast<Button>().Last().PerformClick();
     return dialog.DialogResult == DialogResult.None;
   }
+  // A refused password closes the dialog, so a broken rule fails the test instead of leaving it open.
+  static void Accept(Form dialog, string password) {if(Submit(dialog, password)) dialog.Close();}
   void Press(string text) {Find<Button>(form, text).PerformClick();}
   void SetGrant(string account, string password, bool preapproved) {
-    form.Controls[0].Controls.OfType<TextBox>().First().Text = account;
-    Answer("MaintenancePasswordDialog", d => {Find<CheckBox>(d).Checked = preapproved; Submit(d, password);});
+    Find<TextBox>(form).Text = account;
+    Answer("MaintenancePasswordDialog", d => {Find<CheckBox>(d).Checked = preapproved; Accept(d, password);});
     Press("Bakım parolası belirle…");
   }
   bool Request(string account, string password, DialogResult owner = DialogResult.None) {
-    form.Controls[0].Controls.OfType<TextBox>().First().Text = account;
-    Answer("MaintenancePasswordDialog", d => {Submit(d, password); Answer("MessageBoxForm", box => box.DialogResult = owner == DialogResult.None ? DialogResult.OK : owner);});
+    Find<TextBox>(form).Text = account;
+    Answer("MaintenancePasswordDialog", d => {Accept(d, password); Answer("MessageBoxForm", box => box.DialogResult = owner == DialogResult.None ? DialogResult.OK : owner);});
     Press("Bakım isteği gönder…");
     return Application.OpenForms.OfType<SessionIndicator>().Any();
   }
@@ -103,27 +105,26 @@ public class MainWindowTests : IDisposable {
   [Fact]
   public void PasswordDialogsKeepInvalidInputOpen() {
     bool[] stayedOpen = null;
-    MaintenanceCredential[] saved = null;
-    form.Controls[0].Controls.OfType<TextBox>().First().Text = "ayse";
+    Find<TextBox>(form).Text = "ayse";
     Answer("MaintenancePasswordDialog", d => {
       Find<CheckBox>(d).Checked = true;
       stayedOpen = new[]{Submit(d, string.Concat(Enumerable.Repeat("1\uFE0F\u20E3", 5))), Submit(d, new string('ş', 128))};
-      Submit(d, "1\uFE0F\u20E3" + "23456");
+      Accept(d, "1\uFE0F\u20E3" + "23456");
     });
     Press("Bakım parolası belirle…");
     Assert.Equal(new[]{true, true}, stayedOpen);
-    saved = MaintenanceCredential.Load().ToArray();
+    MaintenanceCredential[] saved = MaintenanceCredential.Load().ToArray();
     Assert.True(saved.Single().Preapproved && saved[0].Matches("1\uFE0F\u20E3" + "23456") && !saved[0].Matches("123456"));
-    bool emptyStayedOpen = false, hiddenBoxCounted = true;
+    bool emptyStayedOpen = false, hiddenBoxCounted = true, anyAccepted = false;
     Answer("MaintenancePasswordDialog", d => {
       Find<CheckBox>(d).Checked = true;
       hiddenBoxCounted = ((MaintenancePasswordDialog)d).Preapproved;
       emptyStayedOpen = Submit(d, "");
-      Submit(d, "x");
-      Answer("MessageBoxForm", box => box.DialogResult = DialogResult.OK);
+      Accept(d, "x");
+      Answer("MessageBoxForm", box => {anyAccepted = true; box.DialogResult = DialogResult.OK;});
     });
     Press("Bakım isteği gönder…");
-    Assert.True(emptyStayedOpen);
+    Assert.True(emptyStayedOpen && anyAccepted);
     Assert.False(hiddenBoxCounted);
   }
 }
