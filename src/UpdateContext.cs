@@ -128,8 +128,8 @@ sealed class SessionIndicator : Form {
   /// from taking focus or appearing in Alt+Tab.
   /// </summary>
   const int TransparentForInput = 0x00000020;
-  const int NoActivate = 0x08000000;
-  const int ToolWindow = 0x00000080;
+  internal const int NoActivate = 0x08000000;
+  internal const int ToolWindow = 0x00000080;
   readonly System.Drawing.Icon sessionIcon;
   internal SessionIndicator(System.Drawing.Icon icon, System.Drawing.Rectangle workArea) {
     sessionIcon = icon;
@@ -176,8 +176,7 @@ sealed class TrayNotice : Form {
     ClientSize = new System.Drawing.Size(360, 62);
     // 12-pixel margin from the bottom-right corner of the work area.
     Location = new System.Drawing.Point(workArea.Right - Width - 12, workArea.Bottom - Height - 12);
-    Label text = new Label {Dock = DockStyle.Fill, Text = message, Padding = new Padding(12, 6, 12, 6), TextAlign = System.Drawing.ContentAlignment.MiddleLeft};
-    Controls.Add(text);
+    Controls.Add(new Label {Dock = DockStyle.Fill, Text = message, Padding = new Padding(12, 6, 12, 6), TextAlign = System.Drawing.ContentAlignment.MiddleLeft});
     // The notice closes one second after it is shown. The timer is started on Shown and disposed
     // with the form.
     var timeout = new System.Windows.Forms.Timer {Interval = 1000};
@@ -187,8 +186,7 @@ sealed class TrayNotice : Form {
   }
   protected override bool ShowWithoutActivation {get {return true;}}
   protected override CreateParams CreateParams {
-    // Same NoActivate and ToolWindow extended styles as SessionIndicator.
-    get {var parameters = base.CreateParams; parameters.ExStyle |= 0x08000000 | 0x00000080; return parameters;}
+    get {var parameters = base.CreateParams; parameters.ExStyle |= SessionIndicator.NoActivate | SessionIndicator.ToolWindow; return parameters;}
   }
 }
 sealed class SingleInstance : IDisposable {
