@@ -191,7 +191,7 @@ sealed class TrayNotice : Form {
 }
 sealed class SingleInstance : IDisposable {
   static readonly Version FirstSupported = new Version(0,4,10,0);
-  readonly string scope; readonly System.Threading.Mutex mutex; System.Threading.EventWaitHandle exitSignal, raiseSignal; bool ownsMutex;
+  readonly string scope; readonly System.Threading.Mutex mutex; System.Threading.EventWaitHandle exitSignal, showSignal; bool ownsMutex;
   [System.Runtime.InteropServices.DllImport("user32.dll")] static extern bool AllowSetForegroundWindow(int processId);
   internal SingleInstance() {
     // The Local\ namespace plus the user SID limits the guard to one instance per user per logon
@@ -222,12 +222,12 @@ sealed class SingleInstance : IDisposable {
     }
     // Both events are auto-reset and named per version, so each running version polls only its own
     // names, and one Set is consumed by one poll.
-    exitSignal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, SignalName(version));
-    raiseSignal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, ShowSignalName(version));
+    exitSignal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, ExitSignalName(version));
+    showSignal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, ShowSignalName(version));
     return true;
   }
   internal bool HasExitRequest() {return exitSignal != null && exitSignal.WaitOne(0);}
-  internal bool HasShowRequest() {return raiseSignal != null && raiseSignal.WaitOne(0);}
+  internal bool HasShowRequest() {return showSignal != null && showSignal.WaitOne(0);}
   string ShowSignalName(Version version) {return scope + ".Show." + version.ToString(4);}
   /// <summary>
   /// Pid 0 is the fallback when no matching process was found. It still signals by name, just
@@ -248,14 +248,14 @@ sealed class SingleInstance : IDisposable {
     catch(System.Threading.AbandonedMutexException) {ownsMutex = true;}
     return ownsMutex;
   }
-  string SignalName(Version version) {return scope + ".Exit." + version.ToString(4);}
+  string ExitSignalName(Version version) {return scope + ".Exit." + version.ToString(4);}
   void RequestOlderInstanceExit(Version version) {
     FindInstance((other, pid) => {
       // Versions before FirstSupported have no exit event, and same or newer versions must never
       // be asked to exit.
       if(other < FirstSupported || other >= version) return false;
       try {
-        using(var signal = System.Threading.EventWaitHandle.OpenExisting(SignalName(other))) signal.Set();
+        using(var signal = System.Threading.EventWaitHandle.OpenExisting(ExitSignalName(other))) signal.Set();
         return true;
       } catch(System.Threading.WaitHandleCannotBeOpenedException) {return false;}
     });
@@ -303,7 +303,7 @@ sealed class SingleInstance : IDisposable {
     return found;
   }
   public void Dispose() {
-    if(raiseSignal != null) raiseSignal.Dispose();
+    if(showSignal != null) showSignal.Dispose();
     if(exitSignal != null) exitSignal.Dispose();
     // ReleaseMutex is only valid for an owned mutex, so it is skipped after a failed Acquire.
     if(ownsMutex) mutex.ReleaseMutex();
