@@ -381,7 +381,7 @@ static class PortableUpdate {
         : "Güncelleme tamamlanamadı. Önceki EXE yerinde. BuyaNet’i aynı dosyadan açabilirsiniz.";
       var win32 = error as System.ComponentModel.Win32Exception;
       if(win32 != null) message += " Windows kodu: " + win32.NativeErrorCode;
-      System.Windows.Forms.MessageBox.Show(message, "BuyaNet güncellemesi", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+      MessageBox.Show(message, "BuyaNet güncellemesi", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     } finally { if(copiedPayload) DeleteTemporary(temporaryPayload); }
   }
   internal static void InstallAndLaunch(string payload, string previous, string destination, string backup, string hash, Action launch) {
